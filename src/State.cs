@@ -48,7 +48,7 @@ namespace Taldario.Native {
             return new JavaScriptSerializer { MaxJsonLength = 32 * 1024 * 1024 }.Serialize(value);
         }
         public static Dictionary<string, object> Decode(string value) {
-            return new JavaScriptSerializer { MaxJsonLength = 32 * 1024 * 1024 }.Deserialize<Dictionary<string, object>>(value);
+            return new JavaScriptSerializer { MaxJsonLength = 32 * 1024 * 1024 }.Deserialize<Dictionary<string, object>>(value) ?? new Dictionary<string, object>();
         }
         public static string Now() {
             return DateTime.UtcNow.ToString("o");
