@@ -1024,7 +1024,7 @@ WHERE t.is_ms_shipped = 0 AND c.system_type_id IN (167,175,231,239) ORDER BY s.n
                     }
                 }
             }
-            if (type == "eta.sql.discover") payload = Data.Object("sql",
+            if (type == "eta.sql.discover") payload = Data.Object("database", Data.Text(payload, "database", "master"), "sql",
                 "SELECT DB_NAME() AS database_name, s.name AS schema_name, t.name AS table_name FROM sys.tables t JOIN sys.schemas s ON s.schema_id=t.schema_id ORDER BY s.name,t.name");
             else if (type != "eta.sql.query") throw new ArgumentException("SQL gorev turu desteklenmiyor.");
             using (var command = ReadCommand(payload))

@@ -91,10 +91,10 @@ namespace Taldario.Native {
                     var bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                     if (!response.IsSuccessStatusCode) {
                         var message = "Sunucu HTTP " + (int) response.StatusCode + " yaniti verdi.";
-                        // A JSON "error" field replaces the generic status message. Non-JSON
-                        // bodies keep the generic message.
+                        // A JSON "error" field replaces the generic status message. Bodies that
+                        // are not a JSON object keep the generic message.
                         try { message = Data.Text(Data.Decode(Encoding.UTF8.GetString(bytes)), "error", message); }
-                        catch (ArgumentException) {}
+                        catch (ArgumentException) {} catch (InvalidOperationException) {} catch (InvalidCastException) {}
                         throw new TransportError((int) response.StatusCode, message);
                     }
                     return bytes;

@@ -117,6 +117,14 @@ namespace Taldario.Native.Tests {
         }
 
         [Fact]
+        public void DiscoverConnectsToTheDatabaseTheTaskNames() {
+            // A name the connection refuses shows that the task's database, not master, was used.
+            var error = Assert.Throws<AggregateException>(() => SqlTasks.Execute(Data.Object("sql_server", "localhost"), "eta.sql.discover",
+                Data.Object("database", new string('x', 129)), null, System.Threading.CancellationToken.None).Wait()).InnerException;
+            Assert.Equal("Veritabani adi gecersiz.", Assert.IsType<ArgumentException>(error).Message);
+        }
+
+        [Fact]
         public void ScopedReadCatalogAndTableChecksAcceptOnlyTheExpectedCounts() {
             Assert.False(SqlTasks.ScopedReadHasExternalColumn(0));
             Assert.True(SqlTasks.ScopedReadHasExternalColumn(1));

@@ -66,6 +66,7 @@ namespace Taldario.Native.Tests {
         public async Task ErrorRepliesBecomeTransportErrorsWithTheHubMessageOrTheStatus() {
             foreach (var reply in new[] { new { status = 403, body = "{\"ok\": false, \"error\": \"Yetkisiz.\"}", message = "Yetkisiz." },
                                           new { status = 500, body = "<html>hata</html>", message = "Sunucu HTTP 500 yaniti verdi." },
+                                          new { status = 503, body = "\"Bakimda.\"", message = "Sunucu HTTP 503 yaniti verdi." },
                                           new { status = 502, body = "", message = "Sunucu HTTP 502 yaniti verdi." },
                                           new { status = 302, body = "", message = "Sunucu HTTP 302 yaniti verdi." } }) {
                 var error = await Assert.ThrowsAsync<TransportError>(() => Answer(reply.status, reply.body, Send));
