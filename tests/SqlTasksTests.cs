@@ -117,11 +117,11 @@ namespace Taldario.Native.Tests {
         }
 
         [Fact]
-        public void DiscoverConnectsToTheDatabaseTheTaskNames() {
+        public async System.Threading.Tasks.Task DiscoverConnectsToTheDatabaseTheTaskNames() {
             // A name the connection refuses shows that the task's database, not master, was used.
-            var error = Assert.Throws<AggregateException>(() => SqlTasks.Execute(Data.Object("sql_server", "localhost"), "eta.sql.discover",
-                Data.Object("database", new string('x', 129)), null, System.Threading.CancellationToken.None).Wait()).InnerException;
-            Assert.Equal("Veritabani adi gecersiz.", Assert.IsType<ArgumentException>(error).Message);
+            var error = await Assert.ThrowsAsync<ArgumentException>(() => SqlTasks.Execute(Data.Object("sql_server", "localhost"), "eta.sql.discover",
+                Data.Object("database", new string('x', 129)), null, System.Threading.CancellationToken.None));
+            Assert.Equal("Veritabani adi gecersiz.", error.Message);
         }
 
         [Fact]
