@@ -367,7 +367,7 @@ WHERE t.is_ms_shipped = 0 AND c.system_type_id IN (167,175,231,239) ORDER BY s.n
             bool known = Data.Items(catalog, "tables").Cast<Dictionary<string, object>>().Any(table =>
                 Data.Text(table, "schema", "") == Data.Text(source, "schema", "") &&
                 Data.Text(table, "table", "") == Data.Text(source, "table", "") &&
-                ((IEnumerable<object>)Data.Items(table, "columns")).Contains(Data.Text(source, "name_column", "")));
+                Data.Items(table, "columns").Contains(Data.Text(source, "name_column", "")));
             if (!known) throw new ArgumentException("Mukellef kaynagi guncel katalogda bulunamadi.");
             var column = Quote(Data.Text(source, "name_column", ""));
             var table = Quote(Data.Text(source, "schema", "")) + "." + Quote(Data.Text(source, "table", ""));
@@ -961,8 +961,7 @@ WHERE t.is_ms_shipped = 0 AND c.system_type_id IN (167,175,231,239) ORDER BY s.n
                                     Dictionary<string, object> receipt = null;
                                     if (Data.Text(voucher, "ruleVersion", "") == "2.1.0")
                                         await CheckVoucherColumns(connection, transaction, voucher, timed.Token).ConfigureAwait(false);
-                                    var affectedObject = await insertCommand.ExecuteScalarAsync(timed.Token).ConfigureAwait(false);
-                                    var affected = Convert.ToInt32(affectedObject);
+                                    var affected = Convert.ToInt32(await insertCommand.ExecuteScalarAsync(timed.Token).ConfigureAwait(false));
                                     // The scalar is @@ROWCOUNT of the MUHHAR insert. A mismatch
                                     // disposes the transaction without committing.
                                     if (affected != Data.Items(Data.Map(payload, "voucher"), "lines").Length) throw new InvalidOperationException("Fis satir sayisi eslesmedi; fisin tamami geri alindi.");
@@ -1041,7 +1040,7 @@ WHERE t.is_ms_shipped = 0 AND c.system_type_id IN (167,175,231,239) ORDER BY s.n
                                 await capabilities.ExecuteScalarAsync(token).ConfigureAwait(false)));
                         }
                         scopedCatalog.Connection = connection;
-                        SqlTasks.RequireScopedReadTable(await scopedCatalog.ExecuteScalarAsync(token).ConfigureAwait(false));
+                        RequireScopedReadTable(await scopedCatalog.ExecuteScalarAsync(token).ConfigureAwait(false));
                     }
                     command.Connection = connection;
                     return await Read(command, 500, token).ConfigureAwait(false);

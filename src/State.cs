@@ -199,7 +199,7 @@ namespace Taldario.Native {
             // Read and catalog task types always pass. The two write types pass only when
             // AllowWrites is set. Every other type, including the advertised voucher check and
             // rules types, is rejected.
-            if (new[] { "system.inventory", "eta.sql.connect", "eta.sql.catalog", "eta.sql.companies", "eta.sql.discover", "eta.sql.query" }.Contains(type) == false && (!write || !AllowWrites))
+            if (!new[] { "system.inventory", "eta.sql.connect", "eta.sql.catalog", "eta.sql.companies", "eta.sql.discover", "eta.sql.query" }.Contains(type) && (!write || !AllowWrites))
                 throw new ArgumentException("Bu servis icin gorev izni yok; yazma yerel kurulumda ayrica acilmalidir.");
             // A task may repeat the server or certificate setting but never change it. The server
             // comparison ignores case, matching the policy's own check.
