@@ -964,7 +964,7 @@ WHERE t.is_ms_shipped = 0 AND c.system_type_id IN (167,175,231,239) ORDER BY s.n
                                     var affected = Convert.ToInt32(await insertCommand.ExecuteScalarAsync(timed.Token).ConfigureAwait(false));
                                     // The scalar is @@ROWCOUNT of the MUHHAR insert. A mismatch
                                     // disposes the transaction without committing.
-                                    if (affected != Data.Items(Data.Map(payload, "voucher"), "lines").Length) throw new InvalidOperationException("Fis satir sayisi eslesmedi; fisin tamami geri alindi.");
+                                    if (affected != Data.Items(voucher, "lines").Length) throw new InvalidOperationException("Fis satir sayisi eslesmedi; fisin tamami geri alindi.");
                                     if (Data.Text(voucher, "ruleVersion", "") == "2.1.0")
                                         receipt = await ReadBackVoucher(connection, transaction, voucher,
                                             Convert.ToInt32(insertCommand.Parameters["@writtenRef"].Value),
@@ -975,10 +975,10 @@ WHERE t.is_ms_shipped = 0 AND c.system_type_id IN (167,175,231,239) ORDER BY s.n
                                     transaction.Commit();
                                     var committed = Data.Object("committed", true, "affected_rows", affected,
                                         "operation", "insert", "voucher_no", payload["voucher_no"],
-                                        "batch_id", Data.Map(payload, "voucher")["batchId"],
+                                        "batch_id", voucher["batchId"],
                                         "database", currentScope["database"], "table", "MUHFIS/MUHHAR",
                                         "duplicate_check_basis",
-                                        Data.Map(payload, "voucher").ContainsKey("sourceDocument") ? "document_number_counterparty_and_batch" :
+                                        voucher.ContainsKey("sourceDocument") ? "document_number_counterparty_and_batch" :
                                         (Data.Text(voucher, "ruleVersion", "") == "2.1.0" && Data.Text(voucher, "belgeTuru", "") == "DEK" ? "bank_account_document_and_batch" : "batch_only"));
                                     if (receipt != null) {
                                         committed["rule_version"] = "2.1.0";
